@@ -5,7 +5,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using Harmony;
+using HarmonyLib;
 using System.IO.Compression;
 using System.Threading;
 using System.Security;
@@ -101,6 +101,23 @@ namespace utils
         public static IEnumerable<ModInfo> getAllMods()
         {
             return allMods;
+        }
+
+        /// <summary>
+        /// Harmony prefix of BSONObject.ToStringIndented. The outermost object gets a "Mods" entry
+        /// and one entry per mod callback, run again at every print; nested objects stay as they are.
+        /// </summary>
+        private static bool ToStringIndentedInj(Eco.Shared.Serialization.BSONObject __instance, int indentLevel)
+        {
+            if (indentLevel == 0)
+            {
+                __instance["Mods"] = String.Join(", ", allMods.Select(mod => mod.Name + " " + mod.Version + " (" + mod.Author + ")"));
+                foreach (String command in getAllModCallbacks())
+                {
+                    __instance[command] = getModCallbackString(command);
+                }
+            }
+            return true;
         }
 
         public static void PrintDebugLine(String output)
@@ -218,7 +235,7 @@ namespace utils
                 Console.WriteLine("AddFuncToFront Target: " + targetFunc.Name + " Inject Function:" + injectFunc.Name);
             }
             // Every patch uses the same Harmony id, so patches from all mods share one owner name.
-            var harmony = HarmonyInstance.Create("ModUtils");
+            var harmony = new Harmony("ModUtils");
             harmony.Patch(targetFunc, new HarmonyMethod(injectFunc), null, null);
             }
             /// <summary>
@@ -230,7 +247,7 @@ namespace utils
             {
                 Console.WriteLine("AddFuncToBack Target: " + targetFunc.Name + " Inject Function:" + injectFunc.Name);
             }
-            var harmony = HarmonyInstance.Create("ModUtils");
+            var harmony = new Harmony("ModUtils");
             harmony.Patch(targetFunc, null, new HarmonyMethod(injectFunc), null);
         }
 
