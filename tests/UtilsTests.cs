@@ -129,7 +129,7 @@ public class UtilsTests
         Assert.Equal(5, (int)ModUtils.getConfigFile("user")["speed"]);
 
         File.WriteAllText("Configs/broken.mod", "{ \"speed\": ");
-        Assert.ThrowsAny<Exception>(() => ModUtils.addConfigFile("broken", new JObject()));
+        Assert.Throws<Newtonsoft.Json.JsonReaderException>(() => ModUtils.addConfigFile("broken", new JObject()));
         Assert.Null(ModUtils.getConfigFile("broken"));
     }
 
