@@ -49,11 +49,10 @@ namespace Eco.Shared.Serialization
 
         protected internal override string ToStringIndented(int indentLevel, HashSet<BSONValue> visited)
         {
-            if (!visited.Add(this))
-                return "{...}";
+            visited.Add(this);
             string indent = new string(' ', 2 * (indentLevel + 1));
             IEnumerable<string> lines = entries.Select(entry => indent + "\"" + entry.Key + "\": "
-                + (entry.Value == null ? "null" : entry.Value.ToStringIndented(indentLevel + 1, visited)));
+                + entry.Value.ToStringIndented(indentLevel + 1, visited));
             return "{\n" + string.Join(",\n", lines) + "\n" + new string(' ', 2 * indentLevel) + "}";
         }
     }
