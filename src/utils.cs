@@ -212,17 +212,17 @@ namespace utils
 
         public static void addFuncToFront(Type targetClass,String targetFunc,Type[] targetArgs, Type InjectClass,String injectFunc, Type[] argsInject)
         {
-            MethodInfo ToStringIndentedFunc = targetClass.GetMethod(targetFunc, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, targetArgs, null);
-            MethodInfo ToStringIndentedFuncInject = InjectClass.GetMethod(injectFunc, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, argsInject, null);
+            MethodInfo targetFuncRef = targetClass.GetMethod(targetFunc, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, targetArgs, null);
+            MethodInfo injectFuncRef = InjectClass.GetMethod(injectFunc, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, argsInject, null);
 
-            addFuncToFront(ToStringIndentedFunc, ToStringIndentedFuncInject);
+            addFuncToFront(targetFuncRef, injectFuncRef);
         }
         public static void addFuncToBack(Type targetClass, String targetFunc, Type[] targetArgs, Type InjectClass, String injectFunc, Type[] argsInject)
         {
-            MethodInfo ToStringIndentedFunc = targetClass.GetMethod(targetFunc, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, targetArgs, null);
-            MethodInfo ToStringIndentedFuncInject = InjectClass.GetMethod(injectFunc, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, argsInject, null);
+            MethodInfo targetFuncRef = targetClass.GetMethod(targetFunc, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, targetArgs, null);
+            MethodInfo injectFuncRef = InjectClass.GetMethod(injectFunc, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, argsInject, null);
 
-            addFuncToBack(ToStringIndentedFunc, ToStringIndentedFuncInject);
+            addFuncToBack(targetFuncRef, injectFuncRef);
         }
         /// <summary>
         /// The inject method becomes a Harmony prefix, which runs before the target and can skip it
