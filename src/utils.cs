@@ -167,7 +167,6 @@ namespace utils
 
         private static Stream LoadStream(String fullName)
         {
-            Assembly thisExe = System.Reflection.Assembly.GetExecutingAssembly();
             if (fullName.EndsWith(".compressed"))
             {
                 // Compressed resources are read from the loaded EcoServer assembly, not from this
@@ -186,7 +185,7 @@ namespace utils
             }
             else
             {
-                return thisExe.GetManifestResourceStream(fullName);
+                return Assembly.GetExecutingAssembly().GetManifestResourceStream(fullName);
             }
 
         }
