@@ -49,7 +49,6 @@ namespace Eco.Shared.Serialization
 
         protected internal override string ToStringIndented(int indentLevel, HashSet<BSONValue> visited)
         {
-            visited.Add(this);
             string indent = new string(' ', 2 * (indentLevel + 1));
             IEnumerable<string> lines = entries.Select(entry => indent + "\"" + entry.Key + "\": "
                 + entry.Value.ToStringIndented(indentLevel + 1, visited));
